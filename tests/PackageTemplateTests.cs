@@ -42,7 +42,7 @@ public class PackageTemplateTests
         Assert.EndsWith(", Business edition", package.GetNameOfImport(false));
         Assert.Equal("This package contains components of " + package.GetNameOfImport(false), package.GetImportPackageDescriptionText);
         Assert.Equal("msdynce_SalesBusiness", package.GetLongNameOfImport);
-        Assert.Equal("msdynce_SalesBusiness", package.GetImportPackageDataFolderName);
+        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, package.GetImportPackageDataFolderName, "ImportConfig.xml")));
     }
 
     [Fact]
