@@ -84,7 +84,7 @@ namespace PVSPackage
                 return;
             }
 
-            int? lcid = RetriveLanguageCodeOfOrganization(organizationId);
+            int? lcid = RetrieveLanguageCodeOfOrganization(organizationId);
             if (lcid == null)
             {
                 PackageLog.Log("Could not retrieve LCID. Skipping further steps.", TraceEventType.Error);
@@ -185,7 +185,7 @@ namespace PVSPackage
             }
 
         }
-        private int? RetriveLanguageCodeOfOrganization(Guid orgId)
+        private int? RetrieveLanguageCodeOfOrganization(Guid orgId)
         {
             var org = CrmSvc.Retrieve("organization", orgId, new ColumnSet("languagecode"));
             if(org == null)
@@ -207,7 +207,7 @@ namespace PVSPackage
 
         #endregion Perform Import Actions
 
-        #region Overide methods
+        #region Override methods
 
         public override string GetNameOfImport(bool plural)
         {
@@ -233,6 +233,6 @@ namespace PVSPackage
             get { return "msdynce_SalesBusiness"; }
         }
 
-        #endregion Overide methods
+        #endregion Override methods
     }
 }
