@@ -74,8 +74,7 @@ namespace PVSPackage
                 "isInvoiceAutoGenerateWordDocEnabled",
                 "DefaultDocumentTemplateForQuote",
                 "DefaultDocumentTemplateForInvoice" };
-            Guid organizationId;
-            organizationId = RetrieveOrganizationId();
+            Guid organizationId = RetrieveOrganizationId();
             // Stops before any query when WhoAmI returns no organization, since the template
             // values depend on its language.
             if(organizationId == Guid.Empty)
@@ -129,7 +128,6 @@ namespace PVSPackage
 
         private bool IsSettingExists(string setting, DataCollection<Entity> results)
         {
-            bool isSettingFound = false;
             foreach (var record in results)
             {
                 // Matches the setting name against every returned attribute value, not just
@@ -137,12 +135,11 @@ namespace PVSPackage
                 // as existing.
                 if (record.Attributes.Values.Contains(setting))
                 {
-                    isSettingFound = true;
-                    return isSettingFound;
+                    return true;
                 }
 
             }
-            return isSettingFound;
+            return false;
         }
 
         private EntityCollection RetrieveSettingsInSalesSMB(string[] DefaultSettings)
@@ -177,7 +174,7 @@ namespace PVSPackage
             try
             {
                 // The response is not used; only whether Execute throws matters.
-                var response = CrmSvc.Execute(create);
+                CrmSvc.Execute(create);
             }
             catch(Exception ex)
             {
@@ -201,8 +198,7 @@ namespace PVSPackage
             // The cast assumes Execute returns a WhoAmIResponse for a WhoAmIRequest; any exception
             // here propagates to AfterPrimaryImport and is logged there.
             var response = (WhoAmIResponse)CrmSvc.Execute(new WhoAmIRequest());
-            var organizationId = response.OrganizationId;
-            return organizationId;
+            return response.OrganizationId;
         }
 
         #endregion Perform Import Actions
